@@ -28,6 +28,7 @@ namespace DFU_Example
 
         class DfuElement
         {
+            public byte AlternateSetting;
             public uint Address;
             public byte[] Data;
         }
@@ -132,9 +133,9 @@ namespace DFU_Example
 
         /// <summary>
         /// Reads a DfuSe file: prefix, targets with their elements, and the 16-byte suffix that holds
-        /// bcdDevice, idProduct and idVendor. Returns the elements of each alternate setting.
+        /// bcdDevice, idProduct and idVendor. Returns its elements with their alternate settings.
         /// </summary>
-        static List<KeyValuePair<byte, DfuElement>> ReadDfuSe(string path, out UInt16 VID, out UInt16 PID, out UInt16 Version)
+        static List<DfuElement> ReadDfuSe(string path, out UInt16 VID, out UInt16 PID, out UInt16 Version)
         {
             byte[] file = File.ReadAllBytes(path);
             int body = file.Length - 16;
@@ -144,7 +145,7 @@ namespace DFU_Example
             PID = BitConverter.ToUInt16(file, body + 2);
             VID = BitConverter.ToUInt16(file, body + 4);
 
-            var elements = new List<KeyValuePair<byte, DfuElement>>();
+            var elements = new List<DfuElement>();
             var reader = new BinaryReader(new MemoryStream(file, 0, body));
             try
             {
@@ -158,11 +159,11 @@ namespace DFU_Example
                     reader.ReadBytes(4 + 255 + 4);
                     for (uint count = reader.ReadUInt32(); count > 0; count--)
                     {
-                        var element = new DfuElement { Address = reader.ReadUInt32() };
+                        var element = new DfuElement { AlternateSetting = alternateSetting, Address = reader.ReadUInt32() };
                         int size = (int)reader.ReadUInt32();
                         element.Data = reader.ReadBytes(size);
                         if (element.Data.Length != size) throw new EndOfStreamException();
-                        elements.Add(new KeyValuePair<byte, DfuElement>(alternateSetting, element));
+                        elements.Add(element);
                     }
                 }
             }
@@ -196,13 +197,12 @@ namespace DFU_Example
                     Download(0, new byte[] { 0x41 });
                 }
 
-                long total = elements.Sum(e => (long)e.Value.Data.Length), written = 0;
-                foreach (var pair in elements)
+                long total = elements.Sum(e => (long)e.Data.Length), written = 0;
+                foreach (DfuElement element in elements)
                 {
-                    DfuElement element = pair.Value;
                     uint end = element.Address + (uint)element.Data.Length;
-                    Check(libusb_set_interface_alt_setting(device, 0, pair.Key), "select alternate setting " + pair.Key);
-                    foreach (MappingSector sector in sectors.Where(s => !DoMassErase && s.AlternateSetting == pair.Key && (s.Type & 2) != 0
+                    Check(libusb_set_interface_alt_setting(device, 0, element.AlternateSetting), "select alternate setting " + element.AlternateSetting);
+                    foreach (MappingSector sector in sectors.Where(s => !DoMassErase && s.AlternateSetting == element.AlternateSetting && (s.Type & 2) != 0
                         && s.StartAddress < end && element.Address < s.StartAddress + s.Size))
                     {
                         Report(percentage, string.Format("Erasing sector at 0x{0:X8}", sector.StartAddress), false);
