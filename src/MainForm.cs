@@ -74,6 +74,8 @@ namespace DFU_Example
         {
             isProtectMode = false;
             string fn;
+            // No other device job starts until this flash has ended.
+            btnProgram.Enabled = btnMassErase.Enabled = button_checkUSB.Enabled = false;
 
             AppendConsole(richTextBox_console, "Programming DFU Device, Please Wait..." + Environment.NewLine);
             try
@@ -114,6 +116,10 @@ namespace DFU_Example
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
+            }
+            finally
+            {
+                btnProgram.Enabled = btnMassErase.Enabled = button_checkUSB.Enabled = true;
             }
         }
 

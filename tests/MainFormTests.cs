@@ -79,13 +79,17 @@ namespace DFU_Example.Tests
         }
 
         [Fact]
-        public void ProgramErasesOnlyTheSectorsItNeedsFlashesBlRdpAndCountsIt()
+        public void ProgramErasesOnlyTheSectorsItNeedsFlashesBlRdpOnceAndCountsIt()
         {
             File.WriteAllBytes(Flash, new byte[0x20000]);
             Open();
             uint count = Stored("C");
-            Field<Button>("btnProgram").PerformClick();
-            for (DateTime end = DateTime.Now.AddSeconds(30); Stored("C") == count && DateTime.Now < end; Thread.Sleep(10))
+            var program = Field<Button>("btnProgram");
+            program.PerformClick();
+            // A second click while the flash runs starts nothing.
+            program.PerformClick();
+            Assert.False(Field<Button>("btnMassErase").Enabled || Field<Button>("button_checkUSB").Enabled);
+            for (DateTime end = DateTime.Now.AddSeconds(30); !program.Enabled && DateTime.Now < end; Thread.Sleep(10))
                 Application.DoEvents();
 
             Assert.Equal(count + 1, Stored("C"));
