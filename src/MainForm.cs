@@ -97,8 +97,7 @@ namespace DFU_Example
 
                 // Flashing runs on a pool thread; its progress reaches the form through the
                 // callback, which marshals back.
-                Task task = Task.Run(() => {firmwareUpdate.UpdateFirmware(fn, false);});
-                await Task.WhenAll(task);
+                await Task.Run(() => firmwareUpdate.UpdateFirmware(fn, false));
 
 
                 // Skipped if anything above throws, which leaves bl.exe in the working directory.
