@@ -130,8 +130,7 @@ namespace DFU_Example
 
             AppendConsole(richTextBox_console, "Erasing DFU Device, Please Wait..." + Environment.NewLine);
 
-            string message;
-            message = firmwareUpdate.MassErase();
+            string message = firmwareUpdate.MassErase();
             AppendConsole(richTextBox_console, message + Environment.NewLine);
             
         }
