@@ -211,7 +211,8 @@ namespace DFU_Example
                     Download(0, Command(0x21, element.Address));
                     for (int offset = 0, block = 2; offset < element.Data.Length; offset += payloadSize, block++)
                     {
-                        byte[] data = element.Data.Skip(offset).Take(payloadSize).ToArray();
+                        byte[] data = new byte[Math.Min(payloadSize, element.Data.Length - offset)];
+                        Array.Copy(element.Data, offset, data, 0, data.Length);
                         Download((UInt16)block, data);
                         written += data.Length;
                         percentage = 100f * written / total;
